@@ -1,0 +1,15 @@
+using Aplicactie_brutarie.Data.Interfaces;
+using ClosedXML.Excel;
+
+namespace Aplicactie_brutarie.Data
+{
+    /// <summary>
+    /// Chosen per duplicate row; decides whether import inserts, updates or skips it.
+    /// </summary>
+    public enum DuplicateResolution
+    {
+        Skip,
+        Overwrite,
+        CreateNew
+    }
+}

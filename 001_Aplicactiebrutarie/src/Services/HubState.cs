@@ -1,0 +1,24 @@
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+using Aplicactie_brutarie.Services;
+using Serilog;
+using WpfTabControl = System.Windows.Controls.TabControl;
+
+namespace Aplicactie_brutarie.Services
+{
+    /// <summary>
+    /// Connection lifecycle of the local hub, from disconnected through discovery and adoption to
+    /// connected.
+    /// </summary>
+    public enum HubState
+    {
+        Disconnected,
+        Discovered,
+        Adopted,
+        Connected,
+        /// <summary>
+        /// Connection was lost and is being restored.
+        /// </summary>
+        Reconnecting
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZalroDex
+{
+    public partial class App : Application
+    {
+    }
+}
