@@ -458,7 +458,7 @@ public class ExcelImportService : Interfaces.IExcelImportService
                 {
                     // If the same entity was overwritten more than once, First always picks the
                     // earliest snapshot, which holds the values from before the import.
-                    var snapshot = log.OverwrittenEntities.First(e => e.EntityType == op.EntityType && e.EntityId == op.EntityId).Snapshot;
+                    var snapshot = log.OverwrittenEntities.First(e => e.EntityType == op.EntityType && e.EntityId == op.EntityId).OriginalSnapshot;
                     await UpdateEntityAsync(op.EntityType, op.EntityId, snapshot, ct);
                     Log.Information("Rollback: restored {EntityType} id={Id}", op.EntityType, op.EntityId);
                 }

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Aplicactie_brutarie.Data.Interfaces;
 using Serilog;
-using Aplicactie_brutarie.Security;
 
 namespace Aplicactie_brutarie.Data
 {

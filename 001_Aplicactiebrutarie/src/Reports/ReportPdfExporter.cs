@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using OxyPlot;
 using OxyPlot.Wpf;
+using FontWeights = System.Windows.FontWeights;
 using Aplicactie_brutarie.Data;
 using Serilog;
 

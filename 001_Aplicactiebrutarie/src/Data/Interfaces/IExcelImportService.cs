@@ -74,9 +74,9 @@ namespace Aplicactie_brutarie.Data.Interfaces
 
         /// <summary>
         /// Importeaza randurile.
-        /// Returneaza (inserted, updated, skipped).
+        /// Returneaza (imported, skipped, errors).
         /// </summary>
-        Task<(int Inserted, int Updated, int Skipped)> ImportBatchAsync(
+        Task<(int Imported, int Skipped, int Errors)> ImportBatchAsync(
             List<ImportRowItem> rows,
             string entityType,
             List<ColumnMappingItem> mappings,
