@@ -370,6 +370,17 @@ namespace Aplicactie_brutarie
             return null;
         }
 
+        /// <summary>
+        /// Walks up from the element that raised a mouse event to the first parent of type T, or
+        /// null when there is none. Text runs are not visuals, so their parent is the logical one.
+        /// </summary>
+        private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+        {
+            while (current != null && current is not T)
+                current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+            return current as T;
+        }
+
         #endregion
 
         #region Column Drag & Drop
