@@ -83,9 +83,8 @@ namespace Aplicactie_brutarie
         {
             try
             {
-                // Only index 0 ("Toate") is defined in XAML; for any later item the filter value
-                // is that ComboBoxItem's Tag, so an item without a Tag sends null and behaves like
-                // "Toate".
+                // Index 0 is "Toate"; for any later item the filter value is that ComboBoxItem's
+                // Tag, so an item without a Tag sends null and behaves like "Toate".
                 var status = StatusFilter.SelectedIndex > 0
                     ? (StatusFilter.SelectedItem as ComboBoxItem)?.Tag?.ToString()
                     : null;
