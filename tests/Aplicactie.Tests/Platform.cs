@@ -1,0 +1,45 @@
+using System.Runtime.CompilerServices;
+using Aplicactie_brutarie.Data;
+using Microsoft.AspNetCore.Builder;
+using PlatformApi;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Aplicactie.Tests;
+
+/// <summary>
+/// A fresh platform stand-in on 127.0.0.1 for one test, with the program pointed at it.
+/// </summary>
+public sealed class Platform : IAsyncDisposable
+{
+    readonly WebApplication _app;
+
+    Platform(WebApplication app) => _app = app;
+
+    /// <summary>
+    /// The program keeps its per-user files under these folders; the tests get their own.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryUserFolders()
+    {
+        var home = Directory.CreateTempSubdirectory("aplicactie-tests").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+    }
+
+    public static string UserFolder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GestHub");
+
+    public static async Task<Platform> StartAsync(string? seed = null)
+    {
+        var args = new List<string> { "--urls", "http://127.0.0.1:0" };
+        if (seed != null) args.AddRange(new[] { "--seed", seed });
+        var app = PlatformServer.Build(args.ToArray());
+        await app.StartAsync();
+        ApiHttp.BaseUrl = app.Urls.First();
+        return new Platform(app);
+    }
+
+    public async ValueTask DisposeAsync() => await _app.DisposeAsync();
+}
