@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -47,22 +48,41 @@ namespace Aplicactie_brutarie.Data
 
         /// <summary>
         /// An empty reply gives default; a failed status throws with the platform's own message
-        /// when the reply carries one.
+        /// when the reply carries one. A 401 refreshes the access token once and repeats the call;
+        /// when the refresh fails the session is reported expired.
         /// </summary>
         private static async Task<T?> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
         {
-            using var client = CreateHttpClient();
-            using var request = new HttpRequestMessage(method, path);
-            if (body != null)
-                request.Content = JsonContent.Create(body, body.GetType(), options: JsonOptions);
+            var response = await SendOnceAsync(method, path, body, ct);
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                if (await AuthService.Instance.TryRefreshAccessTokenAsync(ct))
+                {
+                    response.Dispose();
+                    response = await SendOnceAsync(method, path, body, ct);
+                }
+                else
+                {
+                    AuthService.Instance.FireSessionExpired();
+                }
+            }
 
-            using var response = await client.SendAsync(request, ct);
+            using var _ = response;
             var text = await response.Content.ReadAsStringAsync(ct);
             if (!response.IsSuccessStatusCode)
                 throw new HttpRequestException(ErrorMessage(text) ?? $"{(int)response.StatusCode} {response.ReasonPhrase}",
                     null, response.StatusCode);
 
             return string.IsNullOrWhiteSpace(text) ? default : JsonSerializer.Deserialize<T>(text, JsonOptions);
+        }
+
+        private static async Task<HttpResponseMessage> SendOnceAsync(HttpMethod method, string path, object? body, CancellationToken ct)
+        {
+            using var client = CreateHttpClient();
+            using var request = new HttpRequestMessage(method, path);
+            if (body != null)
+                request.Content = JsonContent.Create(body, body.GetType(), options: JsonOptions);
+            return await client.SendAsync(request, ct);
         }
 
         private static string? ErrorMessage(string text)
