@@ -23,8 +23,10 @@ public static class PlatformServer
             finally { gate.Release(); }
         });
 
+        Auth.Map(app, data);
         Catalogue.Map(app, data);
         Nirs.Map(app, data);
+        app.MapGet("/api/invoices", () => data.Table("invoices"));
         return app;
     }
 

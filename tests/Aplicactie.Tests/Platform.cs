@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Aplicactie_brutarie.Data;
+using Aplicactie_brutarie.Services;
 using Microsoft.AspNetCore.Builder;
 using PlatformApi;
 using Xunit;
@@ -9,10 +10,13 @@ using Xunit;
 namespace Aplicactie.Tests;
 
 /// <summary>
-/// A fresh platform stand-in on 127.0.0.1 for one test, with the program pointed at it.
+/// A fresh platform stand-in on 127.0.0.1 for one test, with the program pointed at it and the
+/// seed's owner signed in.
 /// </summary>
 public sealed class Platform : IAsyncDisposable
 {
+    public const string OwnerEmail = "owner@brutarie.example", OwnerPassword = "Paine2026!";
+
     readonly WebApplication _app;
 
     Platform(WebApplication app) => _app = app;
@@ -38,6 +42,8 @@ public sealed class Platform : IAsyncDisposable
         var app = PlatformServer.Build(args.ToArray());
         await app.StartAsync();
         ApiHttp.BaseUrl = app.Urls.First();
+        var login = await AuthService.Instance.LoginOwnerAsync(OwnerEmail, OwnerPassword, CancellationToken.None);
+        Assert.True(login.Success, login.ErrorMessage);
         return new Platform(app);
     }
 
