@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using Aplicactie_brutarie.Data;
 using Aplicactie_brutarie.Services;
@@ -22,11 +23,13 @@ public sealed class Platform : IAsyncDisposable
     Platform(WebApplication app) => _app = app;
 
     /// <summary>
-    /// The program keeps its per-user files under these folders; the tests get their own.
+    /// The program keeps its per-user files under these folders; the tests get their own, and
+    /// one culture for the numbers the program parses with the current culture.
     /// </summary>
     [ModuleInitializer]
     internal static void UseTemporaryUserFolders()
     {
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         var home = Directory.CreateTempSubdirectory("aplicactie-tests").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
