@@ -39,13 +39,8 @@ static class Nirs
 
         app.MapPost("/api/nir", (JsonObject body) =>
         {
-            var nir = data.Insert("nirs", body);
-            var id = Int(nir["id"]);
-            nir["nir_number"] = $"NIR-{id:D4}";
-            nir["status"] = "draft";
-            nir["created_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            Fill(data, nir);
-            return new { id, nir_number = Str(nir["nir_number"]) };
+            var nir = Create(data, body);
+            return new { id = Int(nir["id"]), nir_number = Str(nir["nir_number"]) };
         });
 
         app.MapPut("/api/nir/{id:int}", (int id, JsonObject body) =>
@@ -118,6 +113,19 @@ static class Nirs
             row["ingredient_name"] = Str(data.Find("ingredients", Int(body["ingredient_id"]))?["name"]);
             return Results.Json(row);
         });
+    }
+
+    /// <summary>
+    /// A new draft receipt with the next number.
+    /// </summary>
+    internal static JsonObject Create(PlatformData data, JsonObject body)
+    {
+        var nir = data.Insert("nirs", body);
+        nir["nir_number"] = $"NIR-{Int(nir["id"]):D4}";
+        nir["status"] = "draft";
+        nir["created_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        Fill(data, nir);
+        return nir;
     }
 
     static JsonObject? FindPackaging(PlatformData data, int supplierId, int ingredientId) =>

@@ -26,6 +26,7 @@ public static class PlatformServer
         Auth.Map(app, data);
         Catalogue.Map(app, data);
         Nirs.Map(app, data);
+        EFactura.Map(app, data);
         app.MapGet("/api/invoices", () => data.Table("invoices"));
         return app;
     }
