@@ -116,7 +116,7 @@ namespace Aplicactie_brutarie.ViewModels
             ShowBorders = s.ShowBorders;
             FreezeHeaderRow = s.FreezeHeaderRow;
             FontSize = s.FontSize;
-            IsLandscape = s.PageOrientation == "landscape";
+            IsLandscape = string.Equals(s.PageOrientation, "landscape", StringComparison.OrdinalIgnoreCase);
             _suppressRefresh = false;
         }
 
