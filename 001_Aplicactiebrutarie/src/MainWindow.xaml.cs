@@ -31,6 +31,20 @@ namespace Aplicactie_brutarie
 
         private void ExportSettings_Click(object sender, RoutedEventArgs e) => new ExcelExportSettingsDialog { Owner = this }.ShowDialog();
 
+        private async void ExportPreview_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var routes = await RouteRepository.GetAllAsync();
+                var products = await ProductRepository.GetAllAsync();
+                new ExcelPreviewWindow(routes, products) { Owner = this }.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Eroare la incarcarea traseelor:\n\n" + ex.Message, "Eroare", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         private void LabelDesigner_Click(object sender, RoutedEventArgs e) => new LabelDesignerWindow { Owner = this }.Show();
 
         private void SavePrinter_Click(object sender, RoutedEventArgs e)
