@@ -1,0 +1,115 @@
+using Aplicactie_brutarie.Data;
+using Aplicactie_brutarie.ViewModels;
+using Xunit;
+
+namespace Aplicactie.Tests;
+
+public class ExcelExportTests
+{
+    static ExcelExportSettingsService Service => ExcelExportSettingsService.Instance;
+    static string SettingsFile => Path.Combine(Platform.UserFolder, "excel_export_settings.json");
+
+    static void ResetSettings()
+    {
+        File.Delete(SettingsFile);
+        Service.Reload();
+    }
+
+    [Fact]
+    public void Saved_settings_load_back_and_a_missing_or_broken_file_gives_the_defaults()
+    {
+        ResetSettings();
+        var defaults = Service.Load();
+        var saved = new ExcelExportSettings
+        {
+            StoresAsColumns = false, PageOrientation = "Portrait", FontFamily = "Arial", FontSize = 11, HeaderFontSize = 13,
+            HeaderFontColor = "#FF0000", NumberFormatQuantity = "0", BorderStyle = "Thick", TargetThreshold = 40,
+            HighlightAboveTarget = true, BlankForZero = false, CustomDate = new DateTime(2026, 12, 24),
+            Columns = new() { new ExcelColumn { Key = "total", Label = "TOTAL", Visible = false, Order = 0 } }
+        };
+
+        Service.Save(saved);
+        Service.Reload();
+        var loaded = Service.Load();
+        File.WriteAllText(SettingsFile, "{ nu este json");
+        Service.Reload();
+        var broken = Service.Load();
+        ResetSettings();
+
+        Assert.Equal(System.Text.Json.JsonSerializer.Serialize(saved), System.Text.Json.JsonSerializer.Serialize(loaded));
+        Assert.Equal(("Landscape", "Segoe UI", "Center", "Left", "#,##0", "#,##0.00", "Thin"),
+            (defaults.PageOrientation, defaults.FontFamily, defaults.HeaderAlignment, defaults.DataAlignment,
+             defaults.NumberFormatQuantity, defaults.NumberFormatCurrency, defaults.BorderStyle));
+        Assert.True(defaults.StoresAsColumns && defaults.HideZeroProducts && defaults.BlankForZero && defaults.FreezeHeaderRow);
+        Assert.Equal("Landscape", broken.PageOrientation);
+        Assert.True(broken.StoresAsColumns);
+    }
+
+    static async Task<ExcelPreviewViewModel> PreviewOfRouteOneAsync()
+    {
+        // Route 1 has Magazin Central (store 1) and Alimentara Nord (store 2).
+        var central = await OrderRepository.GetOrCreateDraftOrderIdAsync(1, 1, "DAY");
+        var nord = await OrderRepository.GetOrCreateDraftOrderIdAsync(2, 1, "DAY");
+        await OrderRepository.BulkSaveItemsAsync(central, new() { new OrderLineVM { ProductId = 1, Qty = 50 }, new OrderLineVM { ProductId = 2, Qty = 30 } });
+        await OrderRepository.BulkSaveItemsAsync(nord, new() { new OrderLineVM { ProductId = 1, Qty = 20 }, new OrderLineVM { ProductId = 3, Qty = 0 } });
+        var routes = await RouteRepository.GetAllAsync();
+        return new ExcelPreviewViewModel(Service, routes, routes[0], await ProductRepository.GetAllAsync(), "DAY");
+    }
+
+    static List<string[]> Table(ExcelPreviewViewModel preview) =>
+        new[] { preview.PreviewData!.Table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName).ToArray() }
+            .Concat(preview.PreviewData.Table.Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray.Select(v => v!.ToString()!).ToArray()))
+            .ToList();
+
+    [Fact]
+    public async Task Preview_builds_the_route_table_with_stores_as_columns_or_rows_hiding_zero_products()
+    {
+        await using var platform = await Platform.StartAsync();
+        ResetSettings();
+        var preview = await PreviewOfRouteOneAsync();
+
+        await preview.RefreshPreviewAsync();
+        var columns = Table(preview);
+        preview.StoresAsColumns = false;
+        preview.RefreshFromCache();
+        var rows = Table(preview);
+
+        Assert.Equal(new[]
+        {
+            new[] { "Produs", "Magazin Central", "Alimentara Nord", "TOTAL" },
+            new[] { "Paine alba", "50", "20", "70" },
+            new[] { "Covrigi", "30", "", "30" },
+            new[] { "TOTAL", "80", "20", "100" }
+        }, columns);
+        Assert.Equal(new[]
+        {
+            new[] { "Magazin", "Paine alba", "Covrigi", "TOTAL" },
+            new[] { "Magazin Central", "50", "30", "80" },
+            new[] { "Alimentara Nord", "20", "", "20" },
+            new[] { "TOTAL", "70", "30", "100" }
+        }, rows);
+        Assert.StartsWith("Traseu: Ruta Nord", preview.Subtitle);
+    }
+
+    [Fact]
+    public async Task Finalize_saves_the_options_shown_and_a_landscape_setting_from_the_dialog_opens_as_landscape()
+    {
+        await using var platform = await Platform.StartAsync();
+        ResetSettings();
+        Service.Save(new ExcelExportSettings { PageOrientation = "Landscape", FontSize = 10 });
+        var preview = await PreviewOfRouteOneAsync();
+        var openedLandscape = preview.IsLandscape;
+
+        preview.IsLandscape = false;
+        preview.ShowPrice = true;
+        var finalized = preview.FinalizeExport();
+        Service.Reload();
+        var saved = Service.Load();
+        ResetSettings();
+
+        Assert.True(openedLandscape);
+        Assert.True(finalized);
+        Assert.Equal(new[] { "Ruta Nord" }, preview.SelectedRoutes.Select(r => r.Name));
+        Assert.Equal(("portrait", true, 10.0), (saved.PageOrientation, saved.ShowPrice, saved.FontSize));
+    }
+}
