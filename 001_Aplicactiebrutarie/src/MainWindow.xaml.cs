@@ -47,6 +47,8 @@ namespace Aplicactie_brutarie
 
         private void LabelDesigner_Click(object sender, RoutedEventArgs e) => new LabelDesignerWindow { Owner = this }.Show();
 
+        private void Reports_Click(object sender, RoutedEventArgs e) => new ReportsWindow { Owner = this }.Show();
+
         private void SavePrinter_Click(object sender, RoutedEventArgs e)
         {
             ZplPrintService.Instance.SavePrinterAddress(PrinterAddressBox.Text.Trim());
