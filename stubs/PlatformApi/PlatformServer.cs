@@ -27,6 +27,7 @@ public static class PlatformServer
         Catalogue.Map(app, data);
         Nirs.Map(app, data);
         EFactura.Map(app, data);
+        Statistics.Map(app, data);
         app.MapGet("/api/invoices", () => data.Table("invoices"));
         return app;
     }
