@@ -5,6 +5,7 @@ using System.Windows;
 using Aplicactie_brutarie.Data;
 using Aplicactie_brutarie.Services;
 using Microsoft.Win32;
+using Serilog;
 
 namespace Aplicactie_brutarie
 {
@@ -21,6 +22,11 @@ namespace Aplicactie_brutarie
             PrinterAddressBox.Text = ZplPrintService.Instance.LoadPrinterAddress() ?? "";
             // The employee list for offline sign-in can only be fetched while signed in.
             _ = AuthService.Instance.SyncEmployeeListAsync(CancellationToken.None);
+            Loaded += async (_, _) =>
+            {
+                try { await AiInsightsService.Instance.RefreshAsync(); }
+                catch (Exception ex) { Log.Warning(ex, "[MainWindow] AI insights fetch failed"); }
+            };
         }
 
         private void Nir_Click(object sender, RoutedEventArgs e) => new NirWindow { Owner = this }.Show();
