@@ -28,6 +28,7 @@ public static class PlatformServer
         Nirs.Map(app, data);
         EFactura.Map(app, data);
         Statistics.Map(app, data);
+        Ai.Map(app, data);
         app.MapGet("/api/invoices", () => data.Table("invoices"));
         return app;
     }
