@@ -11,7 +11,7 @@ public class ExcelExportTests
 
     static void ResetSettings()
     {
-        File.Delete(SettingsFile);
+        if (File.Exists(SettingsFile)) File.Delete(SettingsFile);
         Service.Reload();
     }
 
