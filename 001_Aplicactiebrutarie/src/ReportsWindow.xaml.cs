@@ -25,7 +25,7 @@ namespace Aplicactie_brutarie
         private ReportTemplateDescriptor? _resultTemplate;
         private ReportFilters? _resultFilters;
 
-        private ReportTemplateDescriptor Template => (ReportTemplateDescriptor)TemplateBox.SelectedItem;
+        private ReportTemplateDescriptor SelectedTemplate => (ReportTemplateDescriptor)TemplateBox.SelectedItem;
 
         public ReportsWindow()
         {
@@ -52,16 +52,16 @@ namespace Aplicactie_brutarie
             };
         }
 
-        private void Template_Changed(object sender, SelectionChangedEventArgs e) => ShowTemplate(null, Template.DefaultGroupBy, null);
+        private void Template_Changed(object sender, SelectionChangedEventArgs e) => ShowTemplate(null, SelectedTemplate.DefaultGroupBy, null);
 
         private void ShowTemplate(ICollection<string>? visibleKeys, string? groupBy, string? sortBy)
         {
-            DescriptionText.Text = Template.Description;
-            ColumnsList.ItemsSource = Template.AvailableColumns
+            DescriptionText.Text = SelectedTemplate.Description;
+            ColumnsList.ItemsSource = SelectedTemplate.AvailableColumns
                 .Select(c => new ColumnCheckItem { Key = c.Key, Label = c.Label, IsSelected = visibleKeys?.Contains(c.Key) ?? c.DefaultVisible })
                 .ToList();
-            GroupByBox.ItemsSource = new[] { "" }.Concat(Template.AvailableColumns.Where(c => c.Groupable).Select(c => c.Key)).ToList();
-            SortBox.ItemsSource = new[] { "" }.Concat(Template.AvailableColumns.Where(c => c.Sortable).Select(c => c.Key)).ToList();
+            GroupByBox.ItemsSource = new[] { "" }.Concat(SelectedTemplate.AvailableColumns.Where(c => c.Groupable).Select(c => c.Key)).ToList();
+            SortBox.ItemsSource = new[] { "" }.Concat(SelectedTemplate.AvailableColumns.Where(c => c.Sortable).Select(c => c.Key)).ToList();
             GroupByBox.SelectedItem = groupBy ?? "";
             SortBox.SelectedItem = sortBy ?? "";
         }
@@ -69,7 +69,7 @@ namespace Aplicactie_brutarie
         private ReportConfig ReadConfig() => new()
         {
             Name = ConfigNameBox.Text.Trim(),
-            TemplateType = Template.Type,
+            TemplateType = SelectedTemplate.Type,
             VisibleColumnKeys = ((List<ColumnCheckItem>)ColumnsList.ItemsSource).Where(c => c.IsSelected).Select(c => c.Key).ToList(),
             Filters = new ReportFilters
             {
@@ -111,7 +111,7 @@ namespace Aplicactie_brutarie
         private async void Run_Click(object sender, RoutedEventArgs e)
         {
             var config = ReadConfig();
-            var template = Template;
+            var template = SelectedTemplate;
             var columns = template.AvailableColumns.Select(c => c.Key).ToList();
             foreach (var formula in config.FormulaColumns)
             {
@@ -160,7 +160,7 @@ namespace Aplicactie_brutarie
                 if (config.SortColumn != null)
                     table = service.ApplySorting(table, config.SortColumn, config.SortAscending);
                 // The chart is drawn from the rows before the subtotals are added.
-                _chart = config.ShowChart ? ReportChartBuilder.BuildChart(template.Type, table, config.GroupByColumn) : null;
+                _chart = config.ShowChart ? ReportChartBuilder.BuildChart(template.Type, table, config.GroupByColumn ?? "") : null;
                 if (config.GroupByColumn != null)
                     table = service.ApplyGrouping(table, config.GroupByColumn);
                 var shown = config.VisibleColumnKeys.Concat(config.FormulaColumns.Select(f => f.Name)).Where(table.Columns.Contains).Distinct();

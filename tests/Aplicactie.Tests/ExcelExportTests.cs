@@ -56,10 +56,13 @@ public class ExcelExportTests
         return new ExcelPreviewViewModel(Service, routes, routes[0], await ProductRepository.GetAllAsync(), "DAY");
     }
 
-    static List<string[]> Table(ExcelPreviewViewModel preview) =>
-        new[] { preview.PreviewData!.Table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName).ToArray() }
-            .Concat(preview.PreviewData.Table.Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray.Select(v => v!.ToString()!).ToArray()))
+    static List<string[]> Table(ExcelPreviewViewModel preview)
+    {
+        var table = preview.PreviewData!.Table!;
+        return new[] { table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName).ToArray() }
+            .Concat(table.Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray.Select(v => v!.ToString()!).ToArray()))
             .ToList();
+    }
 
     [Fact]
     public async Task Preview_builds_the_route_table_with_stores_as_columns_or_rows_hiding_zero_products()
