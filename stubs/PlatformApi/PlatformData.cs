@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace PlatformApi;
 
 /// <summary>
-/// Tables of JSON objects, each with an "id", loaded from the seed file. A seed row may give
+/// Tables of JSON objects, each with an "id", loaded from the seed file's arrays. A seed row may give
 /// "day" (days from today) instead of "date", so the seed data stays recent.
 /// </summary>
 public sealed class PlatformData
@@ -18,9 +18,10 @@ public sealed class PlatformData
     public static PlatformData Load(string seedPath)
     {
         var data = new PlatformData();
-        foreach (var (name, rows) in JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject())
+        foreach (var (name, node) in JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject())
         {
-            data._tables[name] = rows!.AsArray().Select(r => r!.DeepClone().AsObject()).ToList();
+            if (node is not JsonArray rows) continue;
+            data._tables[name] = rows.Select(r => r!.DeepClone().AsObject()).ToList();
             foreach (var row in data._tables[name].Where(r => r.ContainsKey("day")))
             {
                 row["date"] = Today.AddDays(Int(row["day"])).ToString("yyyy-MM-dd");

@@ -209,7 +209,7 @@ public static class ContainerExtensions
         return block;
     }
 
-    static IContainer Wrap(IContainer container, Wrapper wrapper) => Place(container, wrapper).Inner as IContainer ?? throw new InvalidOperationException();
+    static IContainer Wrap(IContainer container, Wrapper wrapper) => (IContainer)Place(container, wrapper).Inner;
 
     public static IContainer Padding(this IContainer c, float value) => Wrap(c, new PaddingBlock(value, value, value, value));
     public static IContainer PaddingTop(this IContainer c, float value) => Wrap(c, new PaddingBlock(0, value, 0, 0));

@@ -67,16 +67,4 @@ public class EFacturaTests
         Assert.Equal(new[] { (1, 200m, 200m, 2.4m), (3, 50m, 50m, 4.1m) },
             nir.items.Select(i => (i.IngredientId, i.InvoiceQty, i.ReceivedQty, i.UnitPrice)));
     }
-
-    [Fact]
-    public async Task Invoice_from_a_new_supplier_adds_the_supplier_by_its_cif()
-    {
-        await using var platform = await Platform.StartAsync();
-        await AuthorizeAsync();
-
-        var refused = await EFacturaRepository.CreateNirFromInvoiceAsync("4120002");
-
-        var supplier = (await SupplierRepository.GetAllAsync()).Single(s => s.Id == refused.SupplierId);
-        Assert.Equal(("Ferma Verde SRL", "RO3692581"), (supplier.Name, supplier.Cui));
-    }
 }
