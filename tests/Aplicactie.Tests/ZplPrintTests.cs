@@ -38,4 +38,15 @@ public class ZplPrintTests
         Assert.False(await ZplPrintService.Instance.PrintZplAsync("  ", "127.0.0.1", 9100));
         Assert.False(await ZplPrintService.Instance.PrintZplAsync("^XA^XZ", "127.0.0.1", port, timeoutMs: 2000));
     }
+
+    [Fact]
+    public void Saved_printer_address_is_the_one_printing_uses()
+    {
+        ZplPrintService.Instance.SavePrinterAddress("127.0.0.1 ");
+        var saved = ZplPrintService.Instance.LoadPrinterAddress();
+        ZplPrintService.Instance.SavePrinterAddress("");
+
+        Assert.Equal("127.0.0.1", saved);
+        Assert.Null(ZplPrintService.Instance.LoadPrinterAddress());
+    }
 }
