@@ -24,6 +24,8 @@ namespace Aplicactie_brutarie
 
         private readonly ExcelPreviewViewModel _viewModel;
 
+        public ExcelPreviewViewModel ViewModel => _viewModel;
+
         public ExcelPreviewWindow(List<Route> routes, List<Product> products)
         {
             InitializeComponent();

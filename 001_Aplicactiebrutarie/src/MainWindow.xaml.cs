@@ -43,11 +43,18 @@ namespace Aplicactie_brutarie
             {
                 var routes = await RouteRepository.GetAllAsync();
                 var products = await ProductRepository.GetAllAsync();
-                new ExcelPreviewWindow(routes, products) { Owner = this }.ShowDialog();
+                var preview = new ExcelPreviewWindow(routes, products) { Owner = this };
+                if (preview.ShowDialog() != true) return;
+
+                var dialog = new OpenFolderDialog { Title = "Alege folderul pentru export" };
+                if (dialog.ShowDialog() != true) return;
+                var paths = await preview.ViewModel.ExportSelectedRoutesAsync(dialog.FolderName);
+                MessageBox.Show($"{paths.Count} fisiere salvate in:\n{dialog.FolderName}", "Export Excel",
+                    MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Eroare la incarcarea traseelor:\n\n" + ex.Message, "Eroare", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Eroare la exportul comenzilor:\n\n" + ex.Message, "Eroare", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -115,4 +115,48 @@ public class ExcelExportTests
         Assert.Equal(new[] { "Ruta Nord" }, preview.SelectedRoutes.Select(r => r.Name));
         Assert.Equal(("portrait", true, 10.0), (saved.PageOrientation, saved.ShowPrice, saved.FontSize));
     }
+
+    [Fact]
+    public async Task Saving_the_preview_exports_one_file_per_route_under_the_dialog_settings()
+    {
+        await using var platform = await Platform.StartAsync();
+        ResetSettings();
+        Service.Save(new ExcelExportSettings { FontFamily = "Arial", BorderStyle = "Dashed" });
+        var preview = await PreviewOfRouteOneAsync();
+        // Route 2 has Piata Sudului (store 3) and Minimarket Sud (store 4).
+        await OrderRepository.BulkSaveItemsAsync(await OrderRepository.GetOrCreateDraftOrderIdAsync(3, 2, "DAY"), new() { new OrderLineVM { ProductId = 4, Qty = 12 } });
+        await OrderRepository.BulkSaveItemsAsync(await OrderRepository.GetOrCreateDraftOrderIdAsync(4, 2, "DAY"), new() { new OrderLineVM { ProductId = 4, Qty = 8 } });
+        preview.RouteItems[1].IsSelected = true;
+        await preview.RefreshPreviewAsync();
+        preview.ShowPrice = false;
+
+        Assert.True(preview.FinalizeExport());
+        // A name Excel refuses for a sheet: too long, with ':' and '/'.
+        preview.SelectedRoutes[1].Name = "Ruta Sud: centru/periferie si comune";
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var paths = await preview.ExportSelectedRoutesAsync(folder);
+        ResetSettings();
+
+        var today = $"{DateTime.Now:yyyy-MM-dd}";
+        Assert.Equal(new[] { $"Ruta Nord_{today}.xlsx", $"Ruta Sud_ centru_periferie si c_{today}.xlsx" }, paths.Select(Path.GetFileName));
+        var sheets = paths.Select(p => new ClosedXML.Excel.XLWorkbook(p).Worksheets.Single()).ToList();
+        string[][] Cells(ClosedXML.Excel.IXLWorksheet sheet) => Enumerable.Range(4, sheet.LastRowUsed()!.RowNumber() - 3)
+            .Select(r => Enumerable.Range(1, 4).Select(c => sheet.Cell(r, c).GetString()).ToArray()).ToArray();
+        Assert.Equal(new[] { "Ruta Nord", "Ruta Sud_ centru_periferie si c" }, sheets.Select(s => s.Name));
+        Assert.Equal(new[]
+        {
+            new[] { "Produs", "Magazin Central", "Alimentara Nord", "TOTAL" },
+            new[] { "Paine alba", "50", "20", "70" },
+            new[] { "Covrigi", "30", "", "30" },
+            new[] { "TOTAL", "80", "20", "100" }
+        }, Cells(sheets[0]));
+        Assert.Equal(new[]
+        {
+            new[] { "Produs", "Piata Sudului", "Minimarket Sud", "TOTAL" },
+            new[] { "Cozonac", "12", "8", "20" },
+            new[] { "TOTAL", "12", "8", "20" }
+        }, Cells(sheets[1]));
+        Assert.Equal(("Arial", ClosedXML.Excel.XLBorderStyleValues.Dashed),
+            (sheets[1].Cell(5, 2).Style.Font.FontName, sheets[1].Cell(5, 2).Style.Border.LeftBorder));
+    }
 }

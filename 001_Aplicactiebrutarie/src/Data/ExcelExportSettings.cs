@@ -8,7 +8,7 @@ namespace Aplicactie_brutarie.Data
     /// preview and the report export. The defaults are the dialog's fallbacks and the preview's
     /// starting values; colours, sizes and heights left empty or 0 keep the exporters' own.
     /// </summary>
-    public sealed class ExcelExportSettings
+    public sealed record ExcelExportSettings
     {
         public bool StoresAsColumns { get; set; } = true;
         public bool VerticalStoreHeaders { get; set; }

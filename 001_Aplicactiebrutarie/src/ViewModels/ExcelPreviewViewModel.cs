@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Aplicactie_brutarie.Data;
 using Aplicactie_brutarie.Data.Interfaces;
+using Aplicactie_brutarie.Reports;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Serilog;
@@ -122,10 +124,9 @@ namespace Aplicactie_brutarie.ViewModels
 
         public ExcelExportSettings BuildSettings()
         {
-            // Settings not editable in this window (auto-fit, columns, date mode, custom date) are
-            // copied from the stored settings, so saving from here does not overwrite them.
-            var existing = _settingsService.Load();
-            return new ExcelExportSettings
+            // A copy of the stored settings with this window's options set, so saving from here
+            // does not overwrite the others; the stored instance itself is left unchanged.
+            return _settingsService.Load() with
             {
                 StoresAsColumns = StoresAsColumns,
                 ShowDate = ShowDate,
@@ -137,11 +138,7 @@ namespace Aplicactie_brutarie.ViewModels
                 ShowBorders = ShowBorders,
                 FreezeHeaderRow = FreezeHeaderRow,
                 FontSize = FontSize,
-                PageOrientation = IsLandscape ? "landscape" : "portrait",
-                AutoFitColumns = existing.AutoFitColumns,
-                Columns = existing.Columns,
-                DateMode = existing.DateMode,
-                CustomDate = existing.CustomDate
+                PageOrientation = IsLandscape ? "landscape" : "portrait"
             };
         }
 
@@ -249,6 +246,25 @@ namespace Aplicactie_brutarie.ViewModels
             CollectedSettings = BuildSettings();
             _settingsService.Save(CollectedSettings);
             return true;
+        }
+
+        /// <summary>
+        /// Writes one .xlsx per route of SelectedRoutes into the folder, each holding the table the
+        /// preview shows for it under CollectedSettings, and returns the files' paths. Characters
+        /// Excel refuses in a sheet name become '_' and the name is cut to 31 characters.
+        /// </summary>
+        public async Task<List<string>> ExportSelectedRoutesAsync(string folder)
+        {
+            var paths = new List<string>();
+            foreach (var route in SelectedRoutes)
+            {
+                var name = new string(route.Name.Select(c => "[]:*?/\\".Contains(c) ? '_' : c).Take(31).ToArray());
+                var path = Path.Combine(folder, $"{name}_{DateTime.Now:yyyy-MM-dd}.xlsx");
+                var table = BuildPreviewTable(await LoadRouteDataAsync(route.Id), CollectedSettings);
+                ReportExcelExporter.ExportToFile(path, table, new ReportTemplateDescriptor { DisplayName = name }, CollectedSettings);
+                paths.Add(path);
+            }
+            return paths;
         }
 
         public void SelectAllRoutes()
