@@ -115,6 +115,9 @@ namespace Aplicactie_brutarie
                 // The configured VAT rates replace the default list of 9 and 19. Combos created
                 // after this point use the loaded rates.
                 _tvaRates = Settings.LoadTvaRates();
+                // The rows were built before the lists arrived; rebuilding them re-attaches each
+                // row's combos to the loaded ingredients and rates.
+                ItemsGrid.Items.Refresh();
 
                 CbSupplier.ItemsSource = _suppliers;
 

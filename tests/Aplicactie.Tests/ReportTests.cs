@@ -27,7 +27,9 @@ public class ReportTests
         var orders = await Service.FetchDataAsync(ReportTemplateType.Orders, LastWeek());
         var production = await Service.FetchDataAsync(ReportTemplateType.Production, LastWeek());
         var revenue = await Service.FetchDataAsync(ReportTemplateType.Revenue, LastWeek());
-        var inventory = await Service.FetchDataAsync(ReportTemplateType.Inventory, LastWeek(new() { "lactate" }));
+        // The window offers these categories for the inventory filter.
+        var categories = await Service.GetAvailableCategoriesAsync();
+        var inventory = await Service.FetchDataAsync(ReportTemplateType.Inventory, LastWeek(new() { categories[0] }));
 
         Assert.Equal(Enumerable.Range(1, 7).Select(d => new object[] { DateTime.Today.AddDays(d - 8), "zi", 4 }), Rows(orders));
         Assert.Equal(new[]
@@ -39,6 +41,7 @@ public class ReportTests
         {
             new object[] { "", "Ruta Nord", 14, 8438m, 602.71m }, new object[] { "", "Ruta Sud", 14, 7309m, 522.07m }
         }, Rows(revenue));
+        Assert.Equal(new[] { "Lactate", "Materii prime" }, categories);
         Assert.Equal(new[] { "Unt", "Lapte" }, inventory.Rows.Cast<DataRow>().Select(r => r["produs"]));
         Assert.All(ReportTemplates.All, t => Assert.Equal(
             t.AvailableColumns.Select(c => (c.Key, c.DataType)),

@@ -532,9 +532,7 @@ namespace Aplicactie_brutarie.Data
 
         public async Task<List<string>> GetAvailableCategoriesAsync(CancellationToken ct = default)
         {
-            var products = await ProductRepository.GetAllAsync(ct);
-            // Categories come from products, while the inventory filter compares them against
-            // ingredient categories.
+            var products = await IngredientRepository.GetAllAsync(ct);
             if (products == null) return new List<string>() { };
             // Blank categories are dropped and duplicates that differ only in case are merged,
             // keeping the first spelling seen. The list is then sorted with the current culture.
