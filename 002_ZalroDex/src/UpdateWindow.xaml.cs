@@ -140,9 +140,8 @@ namespace ZalroDex
                 string tempFolder = Path.Combine(Path.GetTempPath(), "CylarelONE_Update_" + Guid.NewGuid().ToString("N").Substring(0, 8));
                 Directory.CreateDirectory(tempFolder);
 
-                // Download - detect file type from URL
+                // Download - detect file type from URL: an .exe is an installer, anything else a zip
                 bool isZip = _downloadUrl.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ||
-                             _downloadUrl.Contains("update") ||
                              !_downloadUrl.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
                 
                 string downloadPath = Path.Combine(tempFolder, isZip ? "update.zip" : "setup.exe");
@@ -292,9 +291,9 @@ namespace ZalroDex
                     try { File.Copy(file, destFile, true); }
                     catch (IOException) 
                     { 
-                        // File might be locked, try again after delay
+                        // File might be locked, try again after delay; a second failure stops the update
                         System.Threading.Thread.Sleep(500);
-                        try { File.Copy(file, destFile, true); } catch { }
+                        File.Copy(file, destFile, true);
                     }
                 }
             }
