@@ -45,16 +45,14 @@ namespace Aplicactie_brutarie
             // selected.
             SelectComboItem(CmbPageOrientation, _settings.PageOrientation ?? "Landscape");
             SelectComboItem(CmbFontFamily, _settings.FontFamily);
-            // The "0" format rounds for display. A stored 11.5 shows as "12", and saving without
-            // touching the box writes back 12.
-            TxtHeaderFontSize.Text = _settings.HeaderFontSize.ToString("0");
+            TxtHeaderFontSize.Text = _settings.HeaderFontSize.ToString();
             TxtHeaderFontColor.Text = _settings.HeaderFontColor;
             SelectComboItem(CmbHeaderAlignment, _settings.HeaderAlignment ?? "Center");
-            TxtHeaderRowHeight.Text = _settings.HeaderRowHeight.ToString("0");
+            TxtHeaderRowHeight.Text = _settings.HeaderRowHeight.ToString();
             TxtTitleFontColor.Text = _settings.TitleFontColor;
             TxtTitleBgColor.Text = _settings.TitleBackgroundColor;
             SelectComboItem(CmbDataAlignment, _settings.DataAlignment ?? "Left");
-            TxtRowHeight.Text = _settings.RowHeight.ToString("0");
+            TxtRowHeight.Text = _settings.RowHeight.ToString();
 
             SetEditableComboText(CmbQtyFormat, _settings.NumberFormatQuantity ?? "#,##0");
             SetEditableComboText(CmbCurrFormat, _settings.NumberFormatCurrency ?? "#,##0.00");

@@ -136,6 +136,8 @@ namespace Aplicactie_brutarie
                     if (loaded != null && loaded.Elements.Count > 0)
                     {
                         _layout = loaded;
+                        // Sized as LabelDimension_Changed does, so the X and Y scales stay equal.
+                        LabelCanvas.Height = LabelCanvas.Width / _layout.LabelWidthMm * _layout.LabelHeightMm;
                         // Writing the size boxes would otherwise fire LabelDimension_Changed and
                         // rebuild the canvas in the middle of loading.
                         _suppressPropertyEvents = true;
@@ -157,9 +159,9 @@ namespace Aplicactie_brutarie
 
         /// <summary>
         /// Writes the whole layout as indented JSON, creating the folder on first save. Errors are
-        /// reported to the user and not rethrown.
+        /// reported to the user and not rethrown; the result says whether the file was written.
         /// </summary>
-        private void SaveLayout()
+        private bool SaveLayout()
         {
             try
             {
@@ -171,10 +173,12 @@ namespace Aplicactie_brutarie
                 var options = new JsonSerializerOptions { WriteIndented = true };
                 var json = JsonSerializer.Serialize(_layout, options);
                 File.WriteAllText(LayoutFilePath, json);
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show($"Eroare la salvare: {ex.Message}", "Eroare", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
@@ -694,7 +698,7 @@ namespace Aplicactie_brutarie
 
         private void SaveLayout_Click(object sender, RoutedEventArgs e)
         {
-            SaveLayout();
+            if (!SaveLayout()) return;
             StatusText.Text = "Salvat!";
             StatusText.Foreground = new SolidColorBrush(Color.FromRgb(52, 199, 89));
 

@@ -68,6 +68,8 @@ public partial class LoginWindow : Window
 
     private async Task SubmitAsync()
     {
+        // Enter reaches here too while the button is disabled by a sign-in still in progress.
+        if (!SubmitButton.IsEnabled) return;
         ErrorText.Text = "";
         SubmitButton.IsEnabled = false;
 
@@ -158,6 +160,7 @@ public partial class LoginWindow : Window
 
     private async Task VerifyTwoFAAsync()
     {
+        if (!VerifyButton.IsEnabled) return;
         TwoFAError.Text = "";
         if (string.IsNullOrEmpty(_tempEmail))
         {
@@ -175,6 +178,11 @@ public partial class LoginWindow : Window
                 HandleResult(result);
             else
                 TwoFAError.Text = result.ErrorMessage ?? "Cod invalid";
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "[LoginWindow] 2FA verification failed");
+            TwoFAError.Text = "Eroare neasteptata. Reincearca.";
         }
         finally
         {

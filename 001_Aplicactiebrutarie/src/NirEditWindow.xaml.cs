@@ -28,9 +28,8 @@ namespace Aplicactie_brutarie
         private List<decimal> _tvaRates = new List<decimal> { 9m, 19m };
         private readonly bool _isReadonly;
         /// <summary>
-        /// Zero means the NIR has not been created on the server yet. Confirm and Print use this to
-        /// decide whether a save must happen first, and Save uses it to choose between create and
-        /// update.
+        /// Zero means the NIR has not been created on the server yet. Print uses this to refuse an
+        /// unsaved NIR, and Save uses it to choose between create and update.
         /// </summary>
         private int _currentNirId = 0;
         private string? _currentNirNumber;
@@ -471,6 +470,12 @@ namespace Aplicactie_brutarie
                     TbNirNumber.Text = _currentNirNumber ?? _currentNirId.ToString();
                     HeaderTitle.Text = $"NIR #{_currentNirNumber}";
                 }
+                // The rows take the ids the platform gave their lines, in the order they were sent,
+                // so Confirm can send their box quantities and set their lot codes.
+                var saved = await NirRepository.GetByIdAsync(_currentNirId);
+                var sent = _items.Where(i => i.IngredientId > 0).ToList();
+                for (int i = 0; saved != null && i < sent.Count && i < saved.items.Count; i++)
+                    sent[i].id = saved.items[i].id;
 
                 Saved = true;
                 MessageBox.Show("NIR salvat ca ciorna.", "Succes", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -490,13 +495,9 @@ namespace Aplicactie_brutarie
 
         private async void Confirm_Click(object sender, RoutedEventArgs e)
         {
-            // An existing NIR is not saved again here, so grid edits made since the last save are
-            // not sent before confirming.
-            if (_currentNirId <= 0)
-            {
-                if (!await SaveDraftAsync())
-                    return;
-            }
+            // The NIR is saved first, so the edits made since the last save are what is confirmed.
+            if (!await SaveDraftAsync())
+                return;
 
             var result = MessageBox.Show(
                 "Confirmati NIR-ul? Aceasta actiune va incarca stocul.",
@@ -510,8 +511,8 @@ namespace Aplicactie_brutarie
                 BtnConfirm.Content = "Se confirma...";
 
                 var boxQtys = new Dictionary<int, decimal>();
-                // Only rows that already have a server id can be matched on the server, so rows
-                // added after the last save are left out of the box-quantity map.
+                // Only rows with a server id can be matched on the server; rows without an
+                // ingredient are not sent, so they have none.
                 foreach (var item in _items.Where(i => i.id > 0 && i.BoxQty.HasValue && i.BoxQty.Value > 0))
                 {
                     boxQtys[item.id] = item.BoxQty!.Value;

@@ -195,7 +195,12 @@ namespace Aplicactie_brutarie
                 MessageBox.Show("Introduceti un nume pentru configuratie.", "Validare", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            ReportConfigStore.Instance.Save(ReadConfig());
+            try { ReportConfigStore.Instance.Save(ReadConfig()); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Configuratia nu a fost salvata:\n\n" + ex.Message, "Eroare", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             ConfigsBox.ItemsSource = ReportConfigStore.Instance.GetConfigNames();
         }
 
@@ -208,7 +213,12 @@ namespace Aplicactie_brutarie
         private void DeleteConfig_Click(object sender, RoutedEventArgs e)
         {
             if (ConfigsBox.SelectedItem is not string name) return;
-            ReportConfigStore.Instance.Delete(name);
+            try { ReportConfigStore.Instance.Delete(name); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Configuratia nu a fost stearsa:\n\n" + ex.Message, "Eroare", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             ConfigsBox.ItemsSource = ReportConfigStore.Instance.GetConfigNames();
         }
     }

@@ -36,6 +36,8 @@ public class AuthTests
         Assert.Equal("Cod 2FA invalid", wrong.ErrorMessage);
         Assert.True(right.Success);
         Assert.Equal("Victor Pop", Auth.Current!.FullName);
+        // The owner signed in before (by password) must not unlock this account offline.
+        Assert.False(Auth.TryOfflineOwnerLogin("admin@brutarie.example", Platform.OwnerPassword));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using Aplicactie_brutarie.Data;
 using Aplicactie_brutarie.ViewModels;
+using ClosedXML.Excel;
 using Xunit;
 
 namespace Aplicactie.Tests;
@@ -96,6 +97,32 @@ public class ImportWizardTests
         Assert.Equal(new[] { "Magazinul 'Magazin Fantoma' nu exista", "Produsul 'Produs Fantoma' nu exista" }, errors);
         Assert.Equal((2, 2), (wizard.ImportedCount, wizard.ImportErrorCount));
         Assert.Equal(new[] { (1, 50m), (2, 30m) }, items.Select(i => (i.ProductId, i.Qty)).OrderBy(i => i.ProductId));
+    }
+
+    [Fact]
+    public async Task A_sheet_whose_table_starts_below_and_right_of_A1_is_read_from_its_first_used_cell()
+    {
+        await using var platform = await Platform.StartAsync();
+        var wizard = Wizard("Produse");
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "produse.xlsx");
+        using (var workbook = new XLWorkbook())
+        {
+            var sheet = workbook.AddWorksheet("Produse");
+            sheet.Cell("B3").Value = "Nume";
+            sheet.Cell("C3").Value = "Pret";
+            sheet.Cell("B4").Value = "Bagheta";
+            sheet.Cell("C4").Value = 4.2;
+            sheet.Cell("B5").Value = "Briosa";
+            sheet.Cell("C5").Value = 3.1;
+            workbook.SaveAs(path);
+        }
+
+        wizard.LoadFile(path);
+        await wizard.ValidateCommand.ExecuteAsync(null);
+
+        Assert.Equal(new[] { "name", "price" }, wizard.ColumnMappings.Select(m => m.MappedField));
+        Assert.Equal(new[] { "Bagheta", "Briosa" }, wizard.Rows.Select(r => r.Fields["name"]));
+        Assert.Equal(2, wizard.ValidCount);
     }
 
     [Fact]

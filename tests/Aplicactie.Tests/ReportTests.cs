@@ -61,6 +61,11 @@ public class ReportTests
             grouped.Rows.Cast<DataRow>().Select(r => r["produs"]));
         Assert.Equal(new object[] { "Subtotal: Lactate", 58.0 }, new[] { grouped.Rows[2]["categorie"], grouped.Rows[2]["stoc_curent"] });
         Assert.Equal(new object[] { "Subtotal: Materii prime", 322.0 }, new[] { grouped.Rows[6]["categorie"], grouped.Rows[6]["stoc_curent"] });
+
+        // A date column has no room for the subtotal's text; the subtotal row is still added.
+        var byDay = Service.ApplyGrouping(await Service.FetchDataAsync(ReportTemplateType.Orders, LastWeek()), "data");
+        Assert.Equal(14, byDay.Rows.Count);
+        Assert.Equal(new object[] { DBNull.Value, 4 }, new[] { byDay.Rows[1]["data"], byDay.Rows[1]["cantitate"] });
     }
 
     [Fact]
@@ -81,6 +86,7 @@ public class ReportTests
         Assert.True(ExpressionParser.TryValidate("venit / SUM(venit) * 100", columns, out _));
         Assert.False(ExpressionParser.TryValidate("venit * (total_comenzi", columns, out var unbalanced));
         Assert.False(ExpressionParser.TryValidate("profit * 2", columns, out var unknown));
+        Assert.False(ExpressionParser.TryValidate("venit total_comenzi", columns, out _));
         Assert.Equal("Paranteze neechilibrate: lipseste ')'.", unbalanced);
         Assert.Equal("Coloana 'profit' nu exista.", unknown);
     }
@@ -95,6 +101,32 @@ public class ReportTests
         Assert.Equal(new[] { "produs", "cantitate_P1", "cantitate_P2", "cantitate_Delta", "durata_minute_P1", "durata_minute_P2", "durata_minute_Delta", "status" },
             compared.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
         Assert.Equal(new object[] { "Paine alba", 964.0, 1052.0, 9.13, 45.0, 50.0, 11.11, "finalizat" }, Rows(compared)[0]);
+    }
+
+    [Fact]
+    public void Periods_listing_their_products_in_another_order_are_compared_product_by_product()
+    {
+        static DataTable Production(params (string Name, int Qty)[] rows)
+        {
+            var table = new DataTable();
+            table.Columns.Add("produs", typeof(string));
+            table.Columns.Add("cantitate", typeof(int));
+            foreach (var (name, qty) in rows) table.Rows.Add(name, qty);
+            return table;
+        }
+        var first = Production(("Paine alba", 100), ("Covrigi", 50));
+        var second = Production(("Croissant", 30), ("Covrigi", 80), ("Paine alba", 90));
+
+        var merged = ReportDataService.MergeComparisonTables(first, second);
+        var chart = ReportChartBuilder.BuildComparisonChart(ReportTemplateType.Production, first, second, "P1", "P2");
+
+        Assert.Equal(new[]
+        {
+            new object[] { "Paine alba", 100.0, 90.0, -10.0 }, new object[] { "Covrigi", 50.0, 80.0, 60.0 }, new object[] { "Croissant", 0.0, 30.0, 0.0 }
+        }, Rows(merged));
+        var labels = chart.Axes.OfType<OxyPlot.Axes.CategoryAxis>().Single().Labels;
+        Assert.Equal(new[] { ("Paine alba", 90.0), ("Covrigi", 80.0), ("Croissant", 30.0) },
+            ((BarSeries)chart.Series[1]).Items.Select(i => (labels[i.CategoryIndex], i.Value)).OrderByDescending(b => b.Value));
     }
 
     [Fact]
@@ -127,7 +159,8 @@ public class ReportTests
     [Fact]
     public void Configuration_is_saved_listed_loaded_and_deleted()
     {
-        var store = new ReportConfigStore(Directory.CreateTempSubdirectory().FullName);
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var store = new ReportConfigStore(folder);
         var config = new ReportConfig
         {
             Name = "Inventar lactate", TemplateType = ReportTemplateType.Inventory, VisibleColumnKeys = new() { "produs", "stoc_curent" },
@@ -143,6 +176,10 @@ public class ReportTests
         Assert.Equal(new[] { "Inventar lactate" }, names);
         Assert.Equal(System.Text.Json.JsonSerializer.Serialize(config), System.Text.Json.JsonSerializer.Serialize(loaded));
         Assert.Empty(store.GetConfigNames());
+
+        // A configuration that can't be written is reported, not taken for saved.
+        Directory.CreateDirectory(Path.Combine(folder, "Blocat.json"));
+        Assert.ThrowsAny<Exception>(() => store.Save(new ReportConfig { Name = "Blocat" }));
     }
 
     [Fact]

@@ -43,8 +43,8 @@ public class ExcelImportService : Interfaces.IExcelImportService
     }
 
     /// <summary>
-    /// Returns the first row as headers and each later row as a dictionary keyed by header text.
-    /// Any read failure gives two empty lists.
+    /// Returns the first used row as headers and each later row as a dictionary keyed by header
+    /// text. Any read failure gives two empty lists.
     /// </summary>
     public (List<string> Headers, List<Dictionary<string, string>> Rows) ReadExcelFile(
         string filePath, string sheetName)
@@ -62,13 +62,13 @@ public class ExcelImportService : Interfaces.IExcelImportService
             var columnCount = range.ColumnCount();
             var rowCount = range.RowCount();
 
-            // Read headers from first row
+            // Read headers from the first used row; cells are counted from the used range's corner.
             var headers = new List<string>();
             for (int c = 1; c <= columnCount; c++)
             {
                 // Headers are trimmed here, so keys in every row dictionary are the trimmed header
                 // text.
-                headers.Add(worksheet.Cell(1, c).GetString().Trim());
+                headers.Add(range.Cell(1, c).GetString().Trim());
             }
 
             // Read data rows
@@ -79,7 +79,7 @@ public class ExcelImportService : Interfaces.IExcelImportService
                 var row = new Dictionary<string, string>();
                 for (int c = 1; c <= columnCount; c++)
                 {
-                    var cell = worksheet.Cell(r, c);
+                    var cell = range.Cell(r, c);
                     string value;
                     if (cell.IsEmpty())
                     {
@@ -763,8 +763,8 @@ public class ExcelImportService : Interfaces.IExcelImportService
     private async Task<Dictionary<string, string>> GetEntitySnapshotAsync(
         string entityType, int entityId, CancellationToken ct)
     {
-        // If the snapshot cannot be read, an empty dictionary is returned and the overwrite still
-        // goes ahead. A later restore then gets only the default values.
+        // If the snapshot cannot be read, the error is rethrown, so the row fails and is not
+        // overwritten with nothing to restore it from.
         try
         {
             return entityType switch
@@ -779,7 +779,7 @@ public class ExcelImportService : Interfaces.IExcelImportService
         catch (Exception ex)
         {
             Log.Error(ex, "Failed to get snapshot for {EntityType} id={Id}", entityType, entityId);
-            return new Dictionary<string, string>();
+            throw;
         }
     }
 
@@ -880,6 +880,7 @@ public class ExcelImportService : Interfaces.IExcelImportService
             foreach (var (key, groupRows) in groups)
             {
                 ct.ThrowIfCancellationRequested();
+                int importedBefore = imported, errorsBefore = errors;
 
                 try
                 {
@@ -955,9 +956,9 @@ public class ExcelImportService : Interfaces.IExcelImportService
                 }
                 catch (Exception ex)
                 {
-                    // The whole group counts as errors, even rows whose lines were already counted
-                    // as imported.
-                    errors += groupRows.Count;
+                    // The whole group counts as errors, once each, in place of what it had counted.
+                    imported = importedBefore;
+                    errors = errorsBefore + groupRows.Count;
                     Log.Error(ex, "Failed to import order group {Key}", key);
                 }
 

@@ -61,8 +61,8 @@ public sealed class ReportConfigStore : IReportConfigStore
             // every later LoadAll, LoadByName and GetConfigNames sees until the next Save or
             // Delete.
             if (_cached != null) return _cached;
-            // The cache is set before reading, so if the folder fails to list, the empty list
-            // stays cached and the folder is not read again until a Save or Delete clears it.
+            // The cache is set before reading; if the folder fails to list, it is cleared again so
+            // the next call reads the folder once more.
             _cached = new List<ReportConfig>();
 
             try
@@ -89,6 +89,8 @@ public sealed class ReportConfigStore : IReportConfigStore
             catch (Exception ex)
             {
                 Log.Error(ex, "[ReportConfigStore] LoadAll error");
+                _cached = null;
+                return new List<ReportConfig>();
             }
 
             return _cached;
@@ -103,7 +105,7 @@ public sealed class ReportConfigStore : IReportConfigStore
         return LoadAll().FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
-    /// <summary>Salveaza o configuratie.</summary>
+    /// <summary>Salveaza o configuratie. O eroare de scriere e logata si aruncata mai departe.</summary>
     public void Save(ReportConfig config)
     {
         lock (_lock)
@@ -123,11 +125,12 @@ public sealed class ReportConfigStore : IReportConfigStore
             catch (Exception ex)
             {
                 Log.Error(ex, "[ReportConfigStore] Save error for config '{Name}'", config.Name);
+                throw;
             }
         }
     }
 
-    /// <summary>Sterge o configuratie.</summary>
+    /// <summary>Sterge o configuratie. O eroare de stergere e logata si aruncata mai departe.</summary>
     public void Delete(string name)
     {
         lock (_lock)
@@ -143,6 +146,7 @@ public sealed class ReportConfigStore : IReportConfigStore
             catch (Exception ex)
             {
                 Log.Error(ex, "[ReportConfigStore] Delete error for config '{Name}'", name);
+                throw;
             }
         }
     }

@@ -49,10 +49,10 @@ namespace Aplicactie_brutarie.Data
             }
             catch (Exception ex)
             {
-                // Every failure, including cancellation through ct, is logged and swallowed here;
-                // callers never see an exception and get an empty table instead.
+                // Every failure, including cancellation through ct, is logged and rethrown, so a
+                // failed fetch is not taken for a period with no data.
                 Log.Error(ex, "[ReportDataService] FetchDataAsync failed for template {Template}", template);
-                return new DataTable();
+                throw;
             }
         }
 
@@ -271,10 +271,9 @@ namespace Aplicactie_brutarie.Data
                 {
                     if (col.ColumnName == groupByColumn)
                     {
-                        // Writing "Subtotal: ..." into the group column only works when that
-                        // column is a string type. For a numeric group column the assignment
-                        // throws.
-                        subtotalRow[col] = $"Subtotal: {group.Key}";
+                        // Only a text group column can hold "Subtotal: ..."; a date or number
+                        // column is left empty on the subtotal row.
+                        subtotalRow[col] = col.DataType == typeof(string) ? $"Subtotal: {group.Key}" : DBNull.Value;
                     }
                     else if (numericColumns.Contains(col.ColumnName))
                     {
@@ -427,8 +426,7 @@ namespace Aplicactie_brutarie.Data
             ReportFilters period2,
             CancellationToken ct = default)
         {
-            // The periods are fetched one after the other. If either fetch fails, it returns an
-            // empty table, and the comparison then has fewer or no rows.
+            // The periods are fetched one after the other; a failed fetch throws.
             var data1 = await FetchDataAsync(template, period1, ct);
             var data2 = await FetchDataAsync(template, period2, ct);
 
@@ -468,13 +466,25 @@ namespace Aplicactie_brutarie.Data
                 }
             }
 
-            // Merge rows by index across both periods
-            int maxRows = Math.Max(period1.Rows.Count, period2.Rows.Count);
-            // Rows are paired by position, not by key. Both periods must list their rows in the
-            // same order for the comparison to mean anything.
+            // Each period1 row is paired with the first unpaired period2 row whose text labels
+            // (product, route, shift) are the same; period2 rows left over follow at the end.
+            string Labels(DataRow r) => string.Join("\n", keyColumns
+                .Where(k => period1.Columns[k]!.DataType == typeof(string)).Select(k => r[k]?.ToString()));
+            var unpaired = period2.AsEnumerable().ToList();
+            var rows2 = new List<DataRow?>();
+            foreach (DataRow r1 in period1.Rows)
+            {
+                var match = unpaired.FirstOrDefault(candidate => Labels(candidate) == Labels(r1));
+                if (match != null) unpaired.Remove(match);
+                rows2.Add(match);
+            }
+            rows2.AddRange(unpaired);
+
+            int maxRows = rows2.Count;
             for (int i = 0; i < maxRows; i++)
             {
                 var row = merged.NewRow();
+                var r2 = rows2[i];
 
                 // Copy key columns from whichever period has data
                 foreach (var key in keyColumns)
@@ -484,8 +494,8 @@ namespace Aplicactie_brutarie.Data
                     // column.
                     if (i < period1.Rows.Count && period1.Rows[i][key] != DBNull.Value)
                         row[key] = period1.Rows[i][key];
-                    else if (i < period2.Rows.Count && period2.Rows[i][key] != DBNull.Value)
-                        row[key] = period2.Rows[i][key];
+                    else if (r2 != null && r2[key] != DBNull.Value)
+                        row[key] = r2[key];
                     else
                         row[key] = period1.Columns[key].DataType == typeof(string) ? "" : (object)DBNull.Value;
                 }
@@ -498,8 +508,8 @@ namespace Aplicactie_brutarie.Data
                     // 0.
                     if (i < period1.Rows.Count && period1.Rows[i][numCol] != DBNull.Value)
                         v1 = Convert.ToDouble(period1.Rows[i][numCol]);
-                    if (i < period2.Rows.Count && period2.Rows[i][numCol] != DBNull.Value)
-                        v2 = Convert.ToDouble(period2.Rows[i][numCol]);
+                    if (r2 != null && r2[numCol] != DBNull.Value)
+                        v2 = Convert.ToDouble(r2[numCol]);
 
                     row[$"{numCol}_P1"] = v1;
                     row[$"{numCol}_P2"] = v2;

@@ -38,6 +38,7 @@ public sealed class ExpressionParser
 
     /// <summary>
     /// Evalueaza expresia. Returneaza 0 daca expresia este goala sau rezultatul nu este un numar finit.
+    /// Arunca FormatException pentru o expresie malformata.
     /// </summary>
     public double Evaluate(string expression)
     {
@@ -47,6 +48,10 @@ public sealed class ExpressionParser
         var tokens = Tokenize(expression);
         var pos = 0;
         var result = ParseExpr(tokens, ref pos);
+        // Tokens left after a whole expression (two operands side by side, a comma, a stray ')')
+        // make it malformed rather than being dropped.
+        if (pos < tokens.Count)
+            throw new FormatException($"Element neasteptat: '{tokens[pos].Value}'.");
         // NaN or infinite results become 0, so callers never see a non-finite value, but also
         // cannot tell them from a real zero.
         return double.IsNaN(result) || double.IsInfinity(result) ? 0 : result;
@@ -97,8 +102,7 @@ public sealed class ExpressionParser
             return false;
         }
 
-        // Needed because the tokenizer silently skips unknown characters, so text like "#$" yields
-        // no tokens despite not being blank.
+        // An expression that yields no tokens cannot be evaluated.
         if (tokens.Count == 0)
         {
             error = "Expresia nu poate fi goala.";
@@ -160,8 +164,8 @@ public sealed class ExpressionParser
                 zeroAggregates[func + "(" + col + ")"] = 0;
 
             var parser = new ExpressionParser(zeroValues, zeroAggregates);
-            // Evaluation with zeros seldom throws, because malformed input yields 0 rather than an
-            // exception; the structural checks above do most of the real validation.
+            // Evaluation throws for leftover tokens or a function applied to anything but a
+            // column; the structural checks above do the rest of the validation.
             parser.Evaluate(expression);
         }
         catch (Exception ex)
@@ -234,8 +238,8 @@ public sealed class ExpressionParser
             // Comma (pentru SUM(Col1, Col2) - facultativ, nu suportat momentan)
             if (c == ',') { tokens.Add(new Token { Type = TokenType.Comma, Value = "," }); i++; continue; }
 
-            // Caractere necunoscute - sarim
-            i++;
+            // Caractere necunoscute (%, ^, ...) - expresia e invalida
+            throw new FormatException($"Caracter nepermis: '{c}'.");
         }
 
         return tokens;
@@ -315,8 +319,7 @@ public sealed class ExpressionParser
                 tokens[pos + 1].Type == TokenType.LeftParen)
             {
                 var funcName = tok.Value.ToUpperInvariant();
-                // Skips both the function name and '('; if no column identifier follows, control
-                // falls through to the plain-column branch with pos already advanced.
+                // Skips both the function name and '('; only a column may follow.
                 pos += 2; // sarim peste FUNC si (
                 if (pos < tokens.Count && tokens[pos].Type == TokenType.Identifier)
                 {
@@ -343,6 +346,7 @@ public sealed class ExpressionParser
                     // A missing aggregate silently counts as 0 rather than raising an error.
                     return 0;
                 }
+                throw new FormatException($"{funcName} se aplica doar unei coloane.");
             }
 
             // Coloana simpla

@@ -201,7 +201,8 @@ namespace Aplicactie_brutarie.Reports
                 FillColor = PrimaryBlue,
             };
 
-            var catCol = FindColumn(data, new[] { "magazin", "ruta", "store", "route", "name" });
+            // The route comes before the store: revenue rows carry no store, so "magazin" is empty.
+            var catCol = FindColumn(data, new[] { "ruta", "magazin", "store", "route", "name" });
             var valCol = FindColumn(data, new[] { "venit", "revenue", "total", "value" });
 
             if (catCol != null && valCol != null)
@@ -469,10 +470,10 @@ namespace Aplicactie_brutarie.Reports
             };
 
             // Find key columns
-            var nameCol = FindColumn(period1, new[] { "magazin", "ruta", "store", "route", "name", "produs" });
+            var nameCol = FindColumn(period1, new[] { "ruta", "magazin", "store", "route", "name", "produs" });
             var valCol = FindColumn(period1, new[] { "venit", "cantitate", "revenue", "total", "value" });
 
-            var nameCol2 = FindColumn(period2, new[] { "magazin", "ruta", "store", "route", "name", "produs" });
+            var nameCol2 = FindColumn(period2, new[] { "ruta", "magazin", "store", "route", "name", "produs" });
             var valCol2 = FindColumn(period2, new[] { "venit", "cantitate", "revenue", "total", "value" });
 
             var series1 = new BarSeries { Title = period1Label, FillColor = PrimaryBlue };
@@ -492,12 +493,16 @@ namespace Aplicactie_brutarie.Reports
 
             if (nameCol2 != null && valCol2 != null)
             {
-                // period2's names are not read, so nameCol2 only works as a presence check before
-                // its values are used.
+                // Each period2 bar goes under the label of its own name; a name period1 lacks
+                // gets a category of its own.
                 foreach (var row in period2.AsEnumerable().Reverse().ToList())
                 {
+                    var name = row[nameCol2]?.ToString() ?? "";
+                    if (name.Length > 20) name = name[..17] + "...";
+                    var index = categoryAxis.Labels.IndexOf(name);
+                    if (index < 0) { index = categoryAxis.Labels.Count; categoryAxis.Labels.Add(name); }
                     TryGetDouble(row, valCol2, out var val);
-                    series2.Items.Add(new BarItem(val));
+                    series2.Items.Add(new BarItem(val) { CategoryIndex = index });
                 }
             }
 

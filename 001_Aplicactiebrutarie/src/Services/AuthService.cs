@@ -196,7 +196,10 @@ namespace Aplicactie_brutarie.Services
                 LastOnlineSyncAt = now
             };
 
-            var offlineHash = password != null ? ComputePbkdf2(password) : _cache.Owner?.OfflineHash;
+            // Without a password (two-factor sign-in) the cached hash is kept only for the same
+            // owner, so another owner's password never unlocks this account offline.
+            var offlineHash = password != null ? ComputePbkdf2(password)
+                : _cache.Owner?.UserId == session.UserId ? _cache.Owner.OfflineHash : null;
             _cache.Owner = new OwnerSessionDto
             {
                 UserId = session.UserId,

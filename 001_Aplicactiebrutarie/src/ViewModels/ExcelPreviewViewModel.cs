@@ -199,8 +199,10 @@ namespace Aplicactie_brutarie.ViewModels
                 PreviewData = dt.DefaultView;
 
                 var storeCount = ordersData.Count;
-                // This counts every table row, including the TOTAL row when totals are shown.
-                var productCount = dt.Rows.Count;
+                // Products are the rows, or the columns when stores are rows, without the TOTAL.
+                var productCount = settings.StoresAsColumns
+                    ? dt.Rows.Count - (settings.ShowTotal ? 1 : 0)
+                    : dt.Columns.Count - (settings.ShowTotal ? 2 : 1);
                 Subtitle = $"Traseu: {routeName}  •  {storeCount} magazine  •  {productCount} produse";
 
                 InfoText = selectedRouteIds.Count > 1
@@ -320,15 +322,13 @@ namespace Aplicactie_brutarie.ViewModels
                     row["Produs"] = product.Name;
                     if (settings.ShowPrice) row["Pret"] = product.Price.ToString("F2");
 
-                    int rowTotal = 0;
+                    decimal rowTotal = 0;
                     foreach (var od in ordersData)
                     {
                         // Only the first order item for a product is read. Any further lines for
                         // the same product in one order are not counted.
                         var item = od.Item3.FirstOrDefault(i => i.ProductId == product.Id);
-                        // The quantity is cast to int here. The TOTAL row below sums the decimal
-                        // quantities instead.
-                        int qty = (int)(item?.Qty ?? 0);
+                        decimal qty = item?.Qty ?? 0;
                         rowTotal += qty;
                         row[od.Item1.Name] = qty > 0 ? qty.ToString() : (settings.BlankForZero ? "" : "0");
                     }

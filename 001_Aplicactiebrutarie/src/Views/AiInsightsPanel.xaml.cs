@@ -95,6 +95,8 @@ public partial class AiInsightsPanel : UserControl
         bool hasPreds = preds.Predictions.Count > 0;
         PredictionsHeader.Visibility = hasPreds ? Visibility.Visible : Visibility.Collapsed;
         PredictionsList.Visibility   = hasPreds ? Visibility.Visible : Visibility.Collapsed;
+        EmptyState.Visibility        = !hasPreds && AnomaliesList.Visibility != Visibility.Visible
+                                       ? Visibility.Visible : Visibility.Collapsed;
 
         PredictionsList.ItemsSource = preds.Predictions
             .Select(p => new PredictionVM
@@ -119,9 +121,8 @@ public partial class AiInsightsPanel : UserControl
 
         AnomaliesHeader.Visibility = hasItems ? Visibility.Visible : Visibility.Collapsed;
         AnomaliesList.Visibility   = hasItems ? Visibility.Visible : Visibility.Collapsed;
-        // The empty-state text only shows when neither anomalies nor predictions are listed; it
-        // relies on UpdatePredictions having already set PredictionsList visibility, so a later
-        // predictions update leaves it unchanged.
+        // The empty-state text only shows when neither anomalies nor predictions are listed; each
+        // update sets it from its own list and the other list's visibility.
         EmptyState.Visibility      = !hasItems && PredictionsList.Visibility != Visibility.Visible
                                      ? Visibility.Visible : Visibility.Collapsed;
 
