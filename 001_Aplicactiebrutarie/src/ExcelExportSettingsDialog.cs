@@ -263,12 +263,11 @@ namespace Aplicactie_brutarie
                     swatch.Background = Brushes.Transparent;
                 }
 
-                var capturedHex = hex;
                 swatch.MouseLeftButtonDown += (_, _) =>
                 {
                     // Setting Text raises ColorText_Changed on that box, which refreshes every
                     // preview. No explicit preview update is needed here.
-                    targetTextBox.Text = capturedHex;
+                    targetTextBox.Text = hex;
                     popup.IsOpen = false;
                 };
 

@@ -199,12 +199,12 @@ namespace Aplicactie_brutarie
                     var item = invoice.items[i];
                     // Alternating row fill starts white on the first item (i = 0), so rows 1, 3, 5
                     // are white and 2, 4, 6 are light gray.
-                    var bg = i % 2 == 0 ? "#FFFFFF" : "#F9FAFB";
+                    var bg = i % 2 == 0 ? "#FFFFFF" : LightBg;
 
                     // Static local function, so it captures nothing; the row color is passed in
                     // explicitly as bgColor rather than read from the loop.
                     static IContainer DataCell(IContainer c, string bgColor) =>
-                        c.Background(bgColor).BorderBottom(1).BorderColor("#E5E7EB").Padding(8).DefaultTextStyle(x => x.FontSize(10));
+                        c.Background(bgColor).BorderBottom(1).BorderColor(BorderGray).Padding(8).DefaultTextStyle(x => x.FontSize(10));
 
                     // Displayed numbering is 1-based, so item index 0 prints as "1".
                     table.Cell().Element(c => DataCell(c, bg)).Text($"{i + 1}");
@@ -301,13 +301,13 @@ namespace Aplicactie_brutarie
             // default arm.
             return status switch
             {
-                "draft" => ("CIORNA", "#6B7280"),
+                "draft" => ("CIORNA", GrayText),
                 "sent" => ("TRIMISA", "#3B82F6"),
                 "paid" => ("PLATITA", PrimaryGreen),
                 "overdue" => ("RESTANTA", "#EF4444"),
                 "cancelled" => ("ANULATA", "#9CA3AF"),
                 "archived" => ("ARHIVATA", "#8B5CF6"),
-                _ => (status.ToUpper(), "#6B7280")
+                _ => (status.ToUpper(), GrayText)
             };
         }
     }

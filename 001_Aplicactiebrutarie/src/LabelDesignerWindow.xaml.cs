@@ -305,14 +305,14 @@ namespace Aplicactie_brutarie
                 };
 
                 var panel = new StackPanel { Orientation = Orientation.Horizontal };
-                var bg = new Ellipse
+                var dot = new Ellipse
                 {
                     Width = 6, Height = 6,
                     Fill = bgColor,
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 0, 4, 0)
                 };
-                panel.Children.Add(bg);
+                panel.Children.Add(dot);
                 panel.Children.Add(textBlock);
                 border.Child = panel;
             }

@@ -152,8 +152,7 @@ namespace Aplicactie_brutarie
                         // The full supplier list is reloaded instead of just adding the new one,
                         // so the combo holds fresh instances, and the new supplier is then
                         // selected by its returned Id.
-                        var suppliers = await SupplierRepository.GetAllAsync();
-                        _suppliers = suppliers;
+                        _suppliers = await SupplierRepository.GetAllAsync();
                         CbSupplier.ItemsSource = _suppliers;
                         var newSupplier = _suppliers.FirstOrDefault(s => s.Id == dialog.SavedSupplierId.Value);
                         if (newSupplier != null)
@@ -330,9 +329,9 @@ namespace Aplicactie_brutarie
                         item.ExpiryDate = date.ToString("yyyy-MM-dd");
                         // The year used is the ISO week-based year, which can differ from the
                         // calendar year near January 1. For example, 2024-12-30 gives "2025-S01".
-                        int week = System.Globalization.ISOWeek.GetYear(date);
-                        int weekNum = System.Globalization.ISOWeek.GetWeekOfYear(date);
-                        item.ExpiryWeek = $"{week}-S{weekNum:D2}";
+                        int weekYear = ISOWeek.GetYear(date);
+                        int weekNum = ISOWeek.GetWeekOfYear(date);
+                        item.ExpiryWeek = $"{weekYear}-S{weekNum:D2}";
 
                         if (ItemsGrid.IsLoaded)
                         {

@@ -263,12 +263,10 @@ namespace ZalroDex
             StatusText.Text = "Se lansează installerul...";
 
             // Launch InnoSetup (or other installer) silently
-            var setupArgs = $"/SILENT /CLOSEAPPLICATIONS";
-
             Process.Start(new ProcessStartInfo
             {
                 FileName = exePath,
-                Arguments = setupArgs,
+                Arguments = "/SILENT /CLOSEAPPLICATIONS",
                 UseShellExecute = true
             });
 

@@ -1,9 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-using Aplicactie_brutarie.Services;
-using Serilog;
-using WpfTabControl = System.Windows.Controls.TabControl;
-
 namespace Aplicactie_brutarie.Services
 {
     /// <summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using ClosedXML.Excel;
-using Aplicactie_brutarie.Data.Interfaces;
 
 namespace Aplicactie_brutarie.Data.Interfaces
 {

@@ -1,6 +1,3 @@
-using Aplicactie_brutarie.Data.Interfaces;
-using ClosedXML.Excel;
-
 namespace Aplicactie_brutarie.Data.Interfaces
 {
     public interface IExcelExportSettingsService

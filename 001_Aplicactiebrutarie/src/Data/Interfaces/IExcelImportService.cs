@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Aplicactie_brutarie.Data.Interfaces;
-using ClosedXML.Excel;
 
 namespace Aplicactie_brutarie.Data.Interfaces
 {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Aplicactie_brutarie.Data.Interfaces;
-using ClosedXML.Excel;
 
 namespace Aplicactie_brutarie.Data.Interfaces
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
-using Aplicactie_brutarie.Data.Interfaces;
-using ClosedXML.Excel;
 
 namespace Aplicactie_brutarie.Data.Interfaces
 {
